@@ -22,7 +22,8 @@ public sealed class BridgeLink : IDisposable
         this.core = core;
         driver = new IPEndPoint(IPAddress.Loopback, driverPort);
         socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        socket.IOControl(SioUdpConnReset, new byte[4], null);
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            socket.IOControl(SioUdpConnReset, new byte[4], null);
         socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         thread = new Thread(Loop) { IsBackground = true, Name = "BridgeLink" };
         thread.Start();
