@@ -244,6 +244,7 @@ namespace UnityEngine.UIElements
     public static class PointerInput
     {
         static VisualElement origin;
+        static Vector2 last;
         static readonly List<VisualElement> hovered = new List<VisualElement>();
 
         public static void Press(VisualElement element, Vector2 local)
@@ -253,11 +254,12 @@ namespace UnityEngine.UIElements
         }
 
         public static void Move(Vector2 local) => Send(new PointerMoveEvent(), local);
-        public static void Release(Vector2 local) => Send(new PointerUpEvent(), local);
+        public static void Release() => Send(new PointerUpEvent(), last);
 
         static void Send(PointerEventBase evt, Vector2 local)
         {
             if (origin == null) return;
+            last = local;
             VisualElement under = origin.Pick(local);
             Vector3 position = origin.PanelOffset() + (Vector3)local;
             var chain = new List<VisualElement>();
