@@ -163,13 +163,13 @@ public class CoreTests
         Assert.Equal(8f, Quaternion.Angle(Quaternion.identity, output[BridgeCore.Head].rotation), 2);
 
         Vector3 menuPlace = new Vector3(0, 1.675f, 0) + Quaternion.AngleAxis(-8f, Vector3.up) * new Vector3(0.21f, -0.08f, -0.44f);
-        float before = Vector3.Distance(output[BridgeCore.UserRight].position, menuPlace);
+        float before = (output[BridgeCore.UserRight].position - menuPlace).magnitude;
         core.SetMouseMenuPose(true);
         core.Step(100.11, null, output);
-        float during = Vector3.Distance(output[BridgeCore.UserRight].position, menuPlace);
+        float during = (output[BridgeCore.UserRight].position - menuPlace).magnitude;
         core.Step(100.5, null, output);
         Assert.InRange(during, 0.01f, before - 0.01f);
         Assert.True(core.MouseMenuPoseSettled);
-        Assert.Equal(0f, Vector3.Distance(output[BridgeCore.UserRight].position, menuPlace), 3);
+        Assert.Equal(0f, (output[BridgeCore.UserRight].position - menuPlace).magnitude, 3);
     }
 }

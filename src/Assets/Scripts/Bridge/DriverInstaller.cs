@@ -25,9 +25,9 @@ public sealed class DriverInstaller
     const string DriverName = "jaldanex";
     const string Manifest = "driver.vrdrivermanifest";
     /// <summary>驱动的宇宙 ID，房间写在这个宇宙下。</summary>
-    public const string UniverseId = "1785624386";
+    const string UniverseId = "1785624386";
     /// <summary>追踪器序列号，按包里 3..10 号设备的顺序：髋、左右脚、胸、左右肘、左右膝。</summary>
-    public static readonly string[] TrackerSerials =
+    static readonly string[] TrackerSerials =
     {
         "jaldanex-waist", "jaldanex-left-foot", "jaldanex-right-foot", "jaldanex-chest",
         "jaldanex-left-elbow", "jaldanex-right-elbow", "jaldanex-left-knee", "jaldanex-right-knee"

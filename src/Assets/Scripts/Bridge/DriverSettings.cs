@@ -7,12 +7,12 @@ using Newtonsoft.Json.Linq;
 /// </summary>
 public static class DriverSettings
 {
-    public const int DefaultPort = 40439;
+    const int DefaultPort = 40439;
     const string Section = "driver_jaldanex";
     // 部位开关的键名，与 DriverPage 的部位同序。
     static readonly string[] PartKeys = { "Hip", "Feet", "Chest", "Elbows", "Knees" };
 
-    public static string FilePath(string driverFolder)
+    static string FilePath(string driverFolder)
     {
         return Path.Combine(driverFolder, "resources", "settings", "default.vrsettings");
     }
