@@ -92,7 +92,7 @@ public sealed class DriverInstaller
 
         var trackers = ReadJson(Path.Combine(config, "steamvr.vrsettings"))?["trackers"] as JObject;
         status.rolesWritten = trackers != null
-            && TrackerSerials.Select((serial, i) => (string)trackers[DevicePath(serial)] == TrackerRoles[i]).All(ok => ok);
+            && Enumerable.Range(0, TrackerSerials.Length).All(i => (string)trackers[DevicePath(TrackerSerials[i])] == TrackerRoles[i]);
         var universes = ReadJson(Path.Combine(config, "chaperone_info.vrchap"))?["universes"] as JArray;
         status.roomWritten = universes != null && universes.Any(u => (string)u["universeID"] == UniverseId);
         return status;
@@ -111,6 +111,7 @@ public sealed class DriverInstaller
             Log("已从 " + sourceFolder + " 复制驱动");
         }
 
+        string config = First(ReadJson(VrPathFile), "config");
         DriverSettings.Write(driverFolder, fov, parts, port);
         Log($"设置已写入 视场角 {fov}° 追踪点 {Points(parts)} 端口 {port}");
 
@@ -122,7 +123,6 @@ public sealed class DriverInstaller
         });
         Log("已登记到 SteamVR " + driverFolder);
 
-        string config = First(ReadJson(VrPathFile), "config");
         Edit(Path.Combine(config, "steamvr.vrsettings"), true, root =>
         {
             if (!(root["trackers"] is JObject trackers))
