@@ -30,16 +30,8 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; }
-        public static int height { get; private set; }
-        public static FullScreenMode fullScreenMode { get; private set; }
-
-        public static void SetResolution(int width, int height, FullScreenMode mode)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreenMode = mode;
-        }
+        /// <summary>There is no window here, so there is nothing to resize.</summary>
+        public static void SetResolution(int width, int height, FullScreenMode mode) { }
     }
 
     public static class Cursor
