@@ -123,6 +123,21 @@ public class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void RegisterWithoutConfigFolderOnlyRegisters()
+    {
+        string vrpath = Path.Combine(home, "openvr", "openvrpaths.vrpath");
+        JObject paths = ReadJson(vrpath);
+        paths.Remove("config");
+        WriteJson(vrpath, paths);
+
+        var installer = new DriverInstaller(driverFolder, null);
+        installer.Register(90, parts, 40439);
+        DriverInstaller.Status status = installer.Refresh();
+        Assert.Equal(DriverInstaller.Registration.Yes, status.registration);
+        Assert.False(status.roomWritten || status.rolesWritten);
+    }
+
+    [Fact]
     public void WithoutSteamVRNothingCanBeDone()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "nowhere"));

@@ -123,6 +123,8 @@ public sealed class DriverInstaller
         });
         Log("已登记到 SteamVR " + driverFolder);
 
+        if (config == null)
+            return;
         Edit(Path.Combine(config, "steamvr.vrsettings"), true, root =>
         {
             if (!(root["trackers"] is JObject trackers))
