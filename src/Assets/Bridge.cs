@@ -137,7 +137,7 @@ public sealed class BridgeCore
 
     static Vector3 Direction(float yaw, float pitch)
     {
-        float h = yaw * 0.01745329f, v = pitch * 0.01745329f;
+        float h = yaw * Mathf.Deg2Rad, v = pitch * Mathf.Deg2Rad;
         return new Vector3(
             Mathf.Sin(h) * Mathf.Cos(v),
             Mathf.Sin(v),
