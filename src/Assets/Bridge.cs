@@ -101,13 +101,13 @@ public sealed class BridgeCore
     double confirmCalibrationAt = double.NaN;
 
     // 交互辅助滤波器，每台设备一支持久实例。
-    readonly OneEuroFilter<Vector3>[] positionFilter = new OneEuroFilter<Vector3>[3];
-    readonly OneEuroFilter<Quaternion>[] rotationFilter = new OneEuroFilter<Quaternion>[3];
-    readonly Vector3[] deadbandPosition = new Vector3[3];
-    readonly Quaternion[] deadbandRotation = new Quaternion[3];
-    readonly bool[] assistStarted = new bool[3];
-    readonly Vector3[] assistPosition = new Vector3[3];
-    readonly Quaternion[] assistRotation = new Quaternion[3];
+    readonly OneEuroFilter<Vector3>[] positionFilter = new OneEuroFilter<Vector3>[LockDeviceCount];
+    readonly OneEuroFilter<Quaternion>[] rotationFilter = new OneEuroFilter<Quaternion>[LockDeviceCount];
+    readonly Vector3[] deadbandPosition = new Vector3[LockDeviceCount];
+    readonly Quaternion[] deadbandRotation = new Quaternion[LockDeviceCount];
+    readonly bool[] assistStarted = new bool[LockDeviceCount];
+    readonly Vector3[] assistPosition = new Vector3[LockDeviceCount];
+    readonly Quaternion[] assistRotation = new Quaternion[LockDeviceCount];
 
     // 鼠标模式的冻结点：进入时每台设备定格在当时的位姿上不再动。
     readonly bool[] mouseFrozen = new bool[BridgePacket.DeviceCount];
@@ -462,7 +462,7 @@ public sealed class BridgeCore
 
                 // 交互辅助：只对有追踪的设备滤波。
                 bool synthetic = false;
-                if (i < 3 && uiAssist && tracked)
+                if (i < LockDeviceCount && uiAssist && tracked)
                 {
                     if (tracker != null) AssistFilter(i, position, rotation);
                     if (assistStarted[i])
