@@ -27,10 +27,10 @@ public sealed class BridgeScreen : MonoBehaviour
     // Counted in frames, not seconds.
     const int MouseSkipFrames = 2;
 
-    const uint TriggerBit = 2u;
-    const uint MenuBit = 8u;
-    const uint TouchpadBit = 64u;
-    const uint TouchpadBits = 96u;
+    const uint TriggerBit = BridgeCore.ButtonTrigger;
+    const uint MenuBit = BridgeCore.ButtonMenu;
+    const uint TouchpadBit = BridgeCore.ButtonTrackpadTouch;
+    const uint TouchpadBits = BridgeCore.ButtonTrackpadClick | BridgeCore.ButtonTrackpadTouch;
 
     BridgeCore core;
     BridgeLink link;
