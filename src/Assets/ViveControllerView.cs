@@ -41,12 +41,12 @@ public sealed partial class ViveControllerView : VisualElement
     const float GridWidth = 358, GridHeight = 650; // native SVG size in pixels
     const float LineWidth = 1.4f;
 
-    const uint Trigger = 2u;
-    const uint System = 4u;
-    const uint Menu = 8u;
-    const uint Grip = 16u;
-    const uint TrackpadPress = 32u;
-    const uint TrackpadBits = 96u;
+    const uint Trigger = BridgeCore.ButtonTrigger;
+    const uint System = BridgeCore.ButtonSystem;
+    const uint Menu = BridgeCore.ButtonMenu;
+    const uint Grip = BridgeCore.ButtonGrip;
+    const uint TrackpadPress = BridgeCore.ButtonTrackpadClick;
+    const uint TrackpadBits = BridgeCore.ButtonTrackpadClick | BridgeCore.ButtonTrackpadTouch;
 
     static readonly float[][] Outline =
     {
