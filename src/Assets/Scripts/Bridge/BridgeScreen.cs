@@ -380,8 +380,8 @@ public sealed class BridgeScreen : MonoBehaviour
         if (mouse.leftButton.wasReleasedThisFrame)
             core.SetPanelButton(triggerRight, TriggerBit, false);
 
-        bool openAction = keyboard != null && keyboard.qKey.wasPressedThisFrame;
-        bool closeView = keyboard != null && keyboard.eKey.wasPressedThisFrame;
+        bool toggleQuickMenu = keyboard != null && keyboard.qKey.wasPressedThisFrame;
+        bool toggleActionMenu = keyboard != null && keyboard.eKey.wasPressedThisFrame;
 
         if (menuOpening && core.MouseMenuPoseSettled)
         {
@@ -389,7 +389,7 @@ public sealed class BridgeScreen : MonoBehaviour
             PressMenu(MenuTapSeconds);
             menuDown = true;
         }
-        if (openAction && !menuDown && !actionClosePending && !menuOpening)
+        if (toggleQuickMenu && !menuDown && !actionClosePending && !menuOpening)
         {
             if (core.MouseMenuPose)
             {
@@ -403,7 +403,7 @@ public sealed class BridgeScreen : MonoBehaviour
                 menuOpening = core.MouseMenuPose;
             }
         }
-        if (closeView && !menuDown && !actionClosePending && !menuOpening)
+        if (toggleActionMenu && !menuDown && !actionClosePending && !menuOpening)
         {
             actionMenu = !actionMenu;
             pad = Vector2.zero;
